@@ -27,7 +27,8 @@ internal static class RunegardUpdater
     /// extracted package is accepted only when it contains it.
     /// </summary>
     private const string Game = "Runegard Test Server.exe";
-    private const string UpdateRoot = "https://game-updates.example/updates/";
+    private static readonly string UpdateRoot = Environment.GetEnvironmentVariable("RUNEGARD_UPDATE_ROOT") ??
+        "https://game-updates.example/updates/";
     /// <summary>
     /// This 512 MiB ceiling limits both the package download and the summed uncompressed size of
     /// its entries.

@@ -1,0 +1,1 @@
+-- Stand-in for the game client's init.lua, which the launcher requires in every package.
