@@ -153,11 +153,11 @@ internal static class RunegardUpdater
             });
             return 0;
         }
-        catch (Exception error2)
+        catch (Exception launchError)
         {
             // An update error takes precedence in the message, and the launch error is shown only
             // when the update succeeded.
-            MessageBox.Show(error ?? error2.Message, "Runegard Test Server",
+            MessageBox.Show(error ?? launchError.Message, "Runegard Test Server",
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
